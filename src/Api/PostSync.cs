@@ -1,0 +1,6 @@
+namespace FavoriteActors.Api;
+
+/// <summary>Rulează sincronizarea Jellyfin → Radarr / Sonarr.</summary>
+public sealed class PostSync
+{
+}

@@ -1,0 +1,13 @@
+namespace FavoriteActors.Arr;
+
+/// <summary>
+/// The download managers a fix can target.
+/// </summary>
+public enum ArrKind
+{
+    /// <summary>
+    /// Explicit values keep stored numbers stable if members are reordered.
+    /// </summary>
+    Radarr = 0,
+    Sonarr = 1,
+}
