@@ -49,7 +49,7 @@ public sealed class ActorController : ControllerBase
         request ??= new PostSync();
         // The license is checked before the sync starts, so an unlicensed call changes nothing.
         LicenseGate.Require();
-        await Sync.SyncAsync(notify: true).ConfigureAwait(false);
+        await Sync.SyncAsync(true, CancellationToken.None).ConfigureAwait(false);
         return await BuildStatusAsync().ConfigureAwait(false);
     }
 
@@ -63,7 +63,7 @@ public sealed class ActorController : ControllerBase
         // Adoption state is cleared first, otherwise the following sync would skip what it already
         // adopted.
         Sync.ResetAdoption();
-        await Sync.SyncAsync(notify: false).ConfigureAwait(false);
+        await Sync.SyncAsync(false, CancellationToken.None).ConfigureAwait(false);
         return await BuildStatusAsync().ConfigureAwait(false);
     }
 
