@@ -10,7 +10,7 @@ public sealed class TmdbClient
 {
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://api.themoviedb.org/3/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("FAVORITEACTORS_TMDB_URL") ?? "https://api.themoviedb.org/3/"),
         Timeout = TimeSpan.FromSeconds(30),
     };
 
