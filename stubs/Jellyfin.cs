@@ -93,7 +93,9 @@ public sealed class JellyfinStandIns
                     _saved -= (EventHandler<UserDataSaveEventArgs>)a[0]!;
                     return null;
                 case "GetUserData":
-                    return Data((User)a[0]!, (BaseItem)a[1]!);
+                    // A copy, so that a change counts only once it is saved.
+                    var stored = Data((User)a[0]!, (BaseItem)a[1]!);
+                    return new UserItemData { Key = stored.Key, IsFavorite = stored.IsFavorite };
                 case "SaveUserData" when a[2] is UserItemData data:
                     var (user, item, reason) = ((User)a[0]!, (BaseItem)a[1]!, (UserDataSaveReason)a[3]!);
                     Data(user, item).IsFavorite = data.IsFavorite;
