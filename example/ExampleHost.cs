@@ -8,6 +8,7 @@ using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Net;
 using MediaBrowser.Model.Entities;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Options;
 
 namespace FavoriteActors.Example;
@@ -62,6 +63,8 @@ public static class ExampleHost
                 await context.Response.WriteAsync(e.Message);
             }
         });
+        // The stand-in for the web client, which opens the configuration pages.
+        app.UseFileServer(new FileServerOptions { FileProvider = new PhysicalFileProvider(Path.Combine(AppContext.BaseDirectory, "web")), RequestPath = "/web" });
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapControllers();

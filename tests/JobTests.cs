@@ -223,5 +223,20 @@ public class JobTests
             Assert.Equal(LicenseGate.Reason, await response.Content.ReadAsStringAsync());
         }
         Assert.Empty(host.Radarr.Added);
+
+        var license = await host.GetAsync("FavoriteActors/License");
+        Assert.Equal(("Limited", LicenseGate.Reason), ((string?)license["Mode"], (string?)license["Reason"]));
+    }
+
+    [Fact]
+    public async Task EveryPageIsAnEmbeddedResourceOfThePlugin()
+    {
+        await using var host = await PluginHost.StartAsync(LicenseMode.None);
+
+        foreach (var page in Plugin.Instance!.GetPages())
+        {
+            using var resource = typeof(Plugin).Assembly.GetManifestResourceStream(page.EmbeddedResourcePath);
+            Assert.True(resource is { Length: > 0 }, page.EmbeddedResourcePath);
+        }
     }
 }

@@ -148,6 +148,13 @@ public sealed class ActorController : ControllerBase
     }
 
     /// <summary>
+    /// The licence mode and its reason, for the licence page.
+    /// </summary>
+    [HttpGet("License")]
+    [Authorize(Policy = "RequiresElevation")]
+    public object GetLicense() => new { Mode = LicenseGate.Mode.ToString(), LicenseGate.Reason };
+
+    /// <summary>
     /// A key typed in the dashboard but not saved yet. Blank means "the saved one".
     /// </summary>
     private static string? Secret(string? given, string saved) =>
