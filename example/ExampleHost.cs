@@ -42,7 +42,7 @@ public static class ExampleHost
         services.AddControllers().AddApplicationPart(typeof(Plugin).Assembly)
             .AddJsonOptions(o => o.JsonSerializerOptions.PropertyNamingPolicy = null);
         services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
-        services.AddAuthentication(AdminKey.Scheme).AddScheme<AuthenticationSchemeOptions, AdminKey>(AdminKey.Scheme, null);
+        services.AddAuthentication(AdminKey.Name).AddScheme<AuthenticationSchemeOptions, AdminKey>(AdminKey.Name, null);
         services.AddAuthorization(o => o.AddPolicy("RequiresElevation", p => p.RequireRole("Administrator")));
 
         var app = builder.Build();
@@ -103,7 +103,7 @@ public static class ExampleHost
         {
             return Results.NotFound();
         }
-        var data = userData.GetUserData(user, item);
+        var data = userData.GetUserData(user, item)!;
         data.IsFavorite = favorite;
         userData.SaveUserData(user, item, data, UserDataSaveReason.UpdateUserRating, CancellationToken.None);
         return Results.Ok(new { data.IsFavorite, data.Key, ItemId = item.Id.ToString("N") });
@@ -113,7 +113,7 @@ public static class ExampleHost
     private sealed class AdminKey(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder, IConfiguration settings)
         : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
     {
-        public const string Scheme = "AdminKey";
+        public const string Name = "AdminKey";
 
         protected override Task<AuthenticateResult> HandleAuthenticateAsync()
         {
@@ -122,8 +122,8 @@ public static class ExampleHost
             {
                 return Task.FromResult(AuthenticateResult.NoResult());
             }
-            var identity = new ClaimsIdentity([new Claim(ClaimTypes.Role, "Administrator")], Scheme);
-            return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme)));
+            var identity = new ClaimsIdentity([new Claim(ClaimTypes.Role, "Administrator")], Name);
+            return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Name)));
         }
     }
 }

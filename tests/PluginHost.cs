@@ -88,7 +88,7 @@ public sealed class PluginHost : IAsyncDisposable
         var userData = App.Services.GetRequiredService<IUserDataManager>();
         var user = App.Services.GetRequiredService<IUserManager>().GetUserById(Maria)!;
         var person = library.GetItemList(new() { IncludeItemTypes = [BaseItemKind.Person] }).Single(p => p.Name == name);
-        var data = userData.GetUserData(user, person);
+        var data = userData.GetUserData(user, person)!;
         data.IsFavorite = favorite;
         userData.SaveUserData(user, person, data, UserDataSaveReason.UpdateUserRating, CancellationToken.None);
     }
