@@ -97,7 +97,7 @@ public static class ExampleHost
     }
 
     /// <summary>Marks or unmarks a favourite the way Jellyfin saves it, so UserDataSaved fires.</summary>
-    private static IResult Favorite(User? user, MediaBrowser.Controller.Entities.BaseItem? item, bool favorite, IUserDataManager userData)
+    public static IResult Favorite(User? user, MediaBrowser.Controller.Entities.BaseItem? item, bool favorite, IUserDataManager userData)
     {
         if (user is null || item is null)
         {

@@ -9,7 +9,6 @@ using FavoriteActors.Stubs;
 using FavoriteActors.Sync;
 using Jellyfin.Data.Enums;
 using MediaBrowser.Controller.Library;
-using MediaBrowser.Model.Entities;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -23,7 +22,7 @@ namespace FavoriteActors.Tests;
 public sealed class PluginHost : IAsyncDisposable
 {
     public const string AdminKey = "test-admin";
-    public const string ConfigurationPath = "Plugins/ff8dea50-e8ab-4644-9e2f-74e96d365089/Configuration";
+    public static readonly string ConfigurationPath = $"Plugins/{Plugin.PluginId}/Configuration";
     public static readonly Guid Maria = Guid.Parse("5b0c1f7e-2a44-4d6e-9b3a-0f1e2d3c4b5a");
     private static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
     private static int _tmdbPort;
@@ -85,12 +84,9 @@ public sealed class PluginHost : IAsyncDisposable
     public void Favorite(string name, bool favorite)
     {
         var library = App.Services.GetRequiredService<ILibraryManager>();
-        var userData = App.Services.GetRequiredService<IUserDataManager>();
-        var user = App.Services.GetRequiredService<IUserManager>().GetUserById(Maria)!;
         var person = library.GetItemList(new() { IncludeItemTypes = [BaseItemKind.Person] }).Single(p => p.Name == name);
-        var data = userData.GetUserData(user, person)!;
-        data.IsFavorite = favorite;
-        userData.SaveUserData(user, person, data, UserDataSaveReason.UpdateUserRating, CancellationToken.None);
+        var user = App.Services.GetRequiredService<IUserManager>().GetUserById(Maria);
+        ExampleHost.Favorite(user, person, favorite, App.Services.GetRequiredService<IUserDataManager>());
     }
 
     public async Task<JsonNode> GetAsync(string path)
