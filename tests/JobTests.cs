@@ -129,6 +129,11 @@ public class JobTests
         Assert.Equal("""[{"tvdbId":7001,"title":"Night Ferry"}]""", list);
         Assert.Equal("[]", await anonymous.GetStringAsync("FavoriteActors/Sonarr/1002?Token=" + host.Config.ListToken));
         Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.GetAsync("FavoriteActors/Sonarr/1001?Token=wrong")).StatusCode);
+
+        // A token typed in the settings reaches Sonarr whole, through the URL the list was given.
+        host.Config.ListToken = "a+b #1";
+        await host.Sync.SyncAsync(false, CancellationToken.None);
+        Assert.Equal(list, await anonymous.GetStringAsync(Field(host.Sonarr.ImportLists.Single(), "baseUrl")));
     }
 
     [Fact]

@@ -122,7 +122,7 @@ public sealed class ActorSync : IHostedService, IDisposable
 
     /// <summary>URL under which Sonarr polls an actor's series.</summary>
     public static string SonarrListUrl(PluginConfiguration c, string tmdbId) =>
-        c.EmbyLocalUrl.TrimEnd('/') + "/FavoriteActors/Sonarr/" + tmdbId + "?Token=" + c.ListToken;
+        c.EmbyLocalUrl.TrimEnd('/') + "/FavoriteActors/Sonarr/" + tmdbId + "?Token=" + Uri.EscapeDataString(c.ListToken);
 
     /// <summary>"Name - tmdb", using the configurable template.</summary>
     public static string ListName(PluginConfiguration c, string name, string tmdbId)

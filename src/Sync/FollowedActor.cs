@@ -9,7 +9,7 @@ public sealed class FollowedActor
     public string Name { get; set; } = string.Empty;
 
     /// <summary>
-    /// Ids of the users who marked this actor as a favourite.
+    /// Names of the users who marked this actor as a favourite.
     /// </summary>
     public List<string> Users { get; set; } = [];
 }
