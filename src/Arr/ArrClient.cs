@@ -205,8 +205,7 @@ public sealed class ArrClient
             throw new InvalidOperationException(L.T($"„{(string?)existing["title"]}” e deja în Radarr.", $"“{(string?)existing["title"]}” is already in Radarr."));
         }
 
-        var lookupArr = await SendAsync(HttpMethod.Get, "movie/lookup/tmdb?tmdbId=" + tmdbId, null, ct).ConfigureAwait(false);
-        JsonObject? movie = lookupArr?.AsObject();
+        JsonObject? movie = (await SendAsync(HttpMethod.Get, "movie/lookup/tmdb?tmdbId=" + tmdbId, null, ct).ConfigureAwait(false))?.AsObject();
         if (movie is null)
         {
             throw new InvalidOperationException(L.T($"Radarr nu găsește filmul {tmdbId}.", $"Radarr cannot find movie {tmdbId}."));
