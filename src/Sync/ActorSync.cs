@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using FavoriteActors.Arr;
-using FavoriteActors.Platform;
 using FavoriteActors.Tmdb;
 using Jellyfin.Data.Enums;
 using MediaBrowser.Controller.Entities;
@@ -171,7 +170,7 @@ public sealed class ActorSync : IHostedService, IDisposable
                         EmbyId = person.Id.ToString("N")
                     };
                 }
-                actor.Users.Add(user.Name);
+                actor.Users.Add(user.Username);
             }
         }
         return map.Values.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
@@ -498,8 +497,8 @@ public sealed class ActorSync : IHostedService, IDisposable
             State.Adopted = true;
         }
         Log("info", Localization.L.T(
-            $"Preluare liste Radarr: {(adopted.Count == 0 ? "niciun actor nou" : string.Join(", ", adopted) + " marcați favoriți pentru " + owner.Name)}" + (missing.Count == 0 ? "." : $"; nu sunt în biblioteca Jellyfin (rămân doar în Radarr): {string.Join(", ", missing)}."),
-            $"Radarr lists adopted: {(adopted.Count == 0 ? "no new actors" : string.Join(", ", adopted) + " marked as favorites for " + owner.Name)}" + (missing.Count == 0 ? "." : $"; not in the Jellyfin library (kept only in Radarr): {string.Join(", ", missing)}.")));
+            $"Preluare liste Radarr: {(adopted.Count == 0 ? "niciun actor nou" : string.Join(", ", adopted) + " marcați favoriți pentru " + owner.Username)}" + (missing.Count == 0 ? "." : $"; nu sunt în biblioteca Jellyfin (rămân doar în Radarr): {string.Join(", ", missing)}."),
+            $"Radarr lists adopted: {(adopted.Count == 0 ? "no new actors" : string.Join(", ", adopted) + " marked as favorites for " + owner.Username)}" + (missing.Count == 0 ? "." : $"; not in the Jellyfin library (kept only in Radarr): {string.Join(", ", missing)}.")));
     }
 
     /// <summary>Person in the Jellyfin library carrying a given TMDb id.</summary>
