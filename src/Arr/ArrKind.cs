@@ -1,7 +1,7 @@
 namespace FavoriteActors.Arr;
 
 /// <summary>
-/// The download managers a fix can target.
+/// The download managers an actor list can target.
 /// </summary>
 public enum ArrKind
 {
